@@ -6,6 +6,7 @@ using System.Net;
 using System.Text;
 using System.Runtime.Serialization.Json;
 using System.Text.RegularExpressions;
+using System.Configuration;
 
 namespace RegisterAddIn
 {
@@ -282,7 +283,7 @@ namespace RegisterAddIn
                             RegistryKey rk = Registry.CurrentUser.OpenSubKey(keyPath);
                             userKey = rk.GetValue("EPPS Key").ToString();
 
-                            WebRequest request = WebRequest.Create("https://licensing.example/edd-sl");
+                            WebRequest request = WebRequest.Create(ConfigurationManager.AppSettings["LicenseServer"]);
 
                             request.Method = "POST";
 
@@ -311,7 +312,7 @@ namespace RegisterAddIn
                             if (lic.success == "false")
                             {
                                 product = "Excel+PowerUps+Premium+Suite+Annual+Subscription";
-                                request = WebRequest.Create("https://licensing.example/edd-sl");
+                                request = WebRequest.Create(ConfigurationManager.AppSettings["LicenseServer"]);
 
                                 request.Method = "POST";
 

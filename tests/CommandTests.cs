@@ -1,5 +1,8 @@
 using System;
+using System.Configuration;
 using System.Linq;
+using System.Net;
+using System.Threading.Tasks;
 using Xunit;
 using static RegisterAddIn.Tests.Host;
 
@@ -63,6 +66,29 @@ namespace RegisterAddIn.Tests
             Assert.Empty(Run("/remove", @"C:\PU\"));
             Assert.Equal(new[] { "OPEN1" }, Values(Options16).Keys);
             Assert.Empty(Values(Options15));
+        });
+
+        [Fact]
+        public static void RemoveOnALicensedInstallAsksTheLicenceServerToDeactivateTheStoredKey() => InProgram(() =>
+        {
+            WriteDates(Older, Older, Licensed, DateTime.MinValue);
+            SetValues(LicenseKey, "EPPS Key", StoredKey.ToUpper());
+            SetValues(Options16, "OPEN", @"/R ""C:\PU\ExcelPowerUps.xll""");
+            HttpListener standIn = new HttpListener();
+            standIn.Prefixes.Add(ConfigurationManager.AppSettings["LicenseServer"]);
+            standIn.Start();
+            Task<string[]> received = Task.Run(() => new[] { LicenseServer.Refuse(standIn.GetContext()), LicenseServer.Refuse(standIn.GetContext()) });
+            var box = Assert.Single(Run("/remove", @"C:\PU\"));
+            standIn.Close();
+            Assert.Equal(new[]
+            {
+                "edd_action=deactivate_license&item_name=Excel+PowerUps+Premium+Suite&license=" + StoredKey,
+                "edd_action=deactivate_license&item_name=Excel+PowerUps+Premium+Suite+Annual+Subscription&license=" + StoredKey
+            }, received.Result);
+            Assert.Equal(("Deactivation failed", StoredKey + " could not be deactivated.\n\nlicense \t: " + StoredKey
+                + "\n\nError \t: license " + StoredKey + " has no activation of Excel PowerUps Premium Suite Annual Subscription to deactivate"
+                + "\nLimit \t: 0\nExpires \t: \nRemaining\t: 0"), box);
+            Assert.Empty(Values(Options16));
         });
 
         [Fact]

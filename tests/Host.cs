@@ -26,7 +26,11 @@ namespace RegisterAddIn.Tests
         public static readonly DateTime Older = new DateTime(2025, 6, 1);
 
         static readonly AppDomain program = AppDomain.CreateDomain("RegisterAddIn", null,
-            new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
+            new AppDomainSetup
+            {
+                ApplicationBase = AppDomain.CurrentDomain.BaseDirectory,
+                ConfigurationFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "RegisterAddIn.Tests.dll.config")
+            });
         static readonly AppDataFileFunctions dataFile = new AppDataFileFunctions();
         public static readonly string DataFile = dataFile.CreateFileDataPath("PowerUps", "PowerUpsExcel.dat");
 
