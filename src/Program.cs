@@ -523,6 +523,7 @@ namespace RegisterAddIn
                                 {
                                     rf.CreateOPENAddinKey(registryKeyValue, nextOpen, args[0]);
                                 }
+                                optionsKey.Close();
                             }
                         }
                     }

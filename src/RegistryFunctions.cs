@@ -47,6 +47,11 @@ namespace RegisterAddIn
             { // with UAC enabled, this registry key is not accessible
             }
 
+            if (rootKey != null)
+            {
+                rootKey.Close();
+            }
+
             rootKey = Registry.LocalMachine;
             if (String.IsNullOrEmpty(path))
             {
@@ -101,7 +106,7 @@ namespace RegisterAddIn
 
             // only add registry keys when an OPENx keyname does not contain MelbeRix xll path
             // otherwise, let PowerUps trial detect the OPEN variable to register this instance of Excel
-            if (rootKey.ValueCount > 0)
+            if (rootKey != null && rootKey.ValueCount > 0)
             {
 
                 foreach (string curvalue in rootKey.GetValueNames())
@@ -141,6 +146,11 @@ namespace RegisterAddIn
                 
             }
 
+            if (rootKey != null)
+            {
+                rootKey.Close();
+            }
+
             if (powerups64_installed)
             {
                 return @"INSTALLED";
@@ -174,6 +184,11 @@ namespace RegisterAddIn
         {
             RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(regkeypath, true);
             string keyname_postfix = "OPEN";
+
+            if (rootKey == null)
+            {
+                return;
+            }
 
             if (rootKey.ValueCount > 0)
             {

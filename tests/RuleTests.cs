@@ -11,6 +11,7 @@ namespace RegisterAddIn.Tests
         public static void GetNextOPENKeyNameTakesTheNextFreeNameUnlessInstalled() => InProgram(() =>
         {
             RegistryFunctions rf = new RegistryFunctions();
+            Assert.Equal("OPEN", rf.GetNextOPENKeyName(Options16));
             SetValues(Options16, "Options", "0", "OPEN2", "/R other.xll");
             Assert.Equal("OPEN", rf.GetNextOPENKeyName(Options16));
             SetValues(Options16, "OPEN", "/R first.xll", "OPEN7", "/R seventh.xll", "OPENX", "/R odd.xll");
