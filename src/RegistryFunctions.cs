@@ -98,10 +98,10 @@ namespace RegisterAddIn
         public string GetNextOPENKeyName(string regkeypath)
         {
             RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(regkeypath);
-            bool nonameopenkey_exists = false, powerups64_installed = false;
+            bool nonameopenkey_exists = false, powerups_installed = false;
             int last_key_id = 0;
             int key_id = 0;
-            string keyname_postfix = @"OPEN", curkeyvalue_postfix = string.Empty;
+            string keyname_prefix = @"OPEN", curkeyvalue_postfix = string.Empty;
             string curvalue_idpart;
 
             // only add registry keys when an OPENx keyname does not contain MelbeRix xll path
@@ -111,19 +111,19 @@ namespace RegisterAddIn
 
                 foreach (string curvalue in rootKey.GetValueNames())
                 {
-                    if (curvalue.StartsWith(keyname_postfix))
+                    if (curvalue.StartsWith(keyname_prefix))
                     {
                         if (rootKey.GetValue(curvalue).Equals(@"/R ""C:\Program Files (x86)\PowerUps for Excel\MelbeRix.xll""")
                             | rootKey.GetValue(curvalue).Equals(@"/R ""C:\Program Files (x86)\PowerUps for Excel\MelbeRix64.xll""")
                             | rootKey.GetValue(curvalue).Equals(@"/R ""C:\Program Files\PowerUps for Excel\MelbeRix.xll""")
                             | rootKey.GetValue(curvalue).Equals(@"/R ""C:\Program Files\PowerUps for Excel\MelbeRix64.xll""")
                                 )
-                        { powerups64_installed = true; }
+                        { powerups_installed = true; }
                         else
                         {
-                            if (curvalue.Length > keyname_postfix.Length)
+                            if (curvalue.Length > keyname_prefix.Length)
                             {
-                                curvalue_idpart = curvalue.Substring(keyname_postfix.Length, curvalue.Length - keyname_postfix.Length);
+                                curvalue_idpart = curvalue.Substring(keyname_prefix.Length, curvalue.Length - keyname_prefix.Length);
                                 try
                                 {
                                     key_id = Convert.ToInt16(curvalue_idpart);
@@ -151,7 +151,7 @@ namespace RegisterAddIn
                 rootKey.Close();
             }
 
-            if (powerups64_installed)
+            if (powerups_installed)
             {
                 return @"INSTALLED";
             }
@@ -162,7 +162,7 @@ namespace RegisterAddIn
                     last_key_id++;
                     curkeyvalue_postfix = last_key_id.ToString();
                 }
-                return keyname_postfix + curkeyvalue_postfix;
+                return keyname_prefix + curkeyvalue_postfix;
             }
 
         }
@@ -183,7 +183,7 @@ namespace RegisterAddIn
         public void RemoveOPENAddinKeys(string regkeypath, string commandpath)
         {
             RegistryKey rootKey = Registry.CurrentUser.OpenSubKey(regkeypath, true);
-            string keyname_postfix = "OPEN";
+            string keyname_prefix = "OPEN";
 
             if (rootKey == null)
             {
@@ -195,7 +195,7 @@ namespace RegisterAddIn
 
                 foreach (string curkeyname in rootKey.GetValueNames())
                 {
-                    if (curkeyname.StartsWith(keyname_postfix))
+                    if (curkeyname.StartsWith(keyname_prefix))
                     {
                         if (rootKey.GetValue(curkeyname).Equals(@"/R """ + commandpath + @""""))
                         {
