@@ -33,7 +33,7 @@ namespace RegisterAddIn
                 if (!Directory.Exists(Path.GetDirectoryName(filedatapath)))
                     Directory.CreateDirectory(Path.GetDirectoryName(filedatapath));
                 FileStream fileStream = new FileStream(filedatapath, FileMode.OpenOrCreate, FileAccess.ReadWrite);
-                using (BinaryWriter writer = new BinaryWriter((Stream)fileStream))
+                using (BinaryWriter writer = new BinaryWriter(fileStream))
                 {
                     foreach (DateTime date in dates)
                         writer.Write(date.Ticks);
@@ -52,7 +52,7 @@ namespace RegisterAddIn
             {
                 FileStream fileStream = new FileStream(filedatapath, FileMode.Open, FileAccess.Read);
                 List<DateTime> list = new List<DateTime>();
-                using (BinaryReader reader = new BinaryReader((Stream)fileStream))
+                using (BinaryReader reader = new BinaryReader(fileStream))
                 {
                     while (reader.BaseStream.Length - reader.BaseStream.Position >= sizeof(long))
                         list.Add(new DateTime(reader.ReadInt64()));
