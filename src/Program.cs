@@ -483,13 +483,13 @@ namespace RegisterAddIn
                         MessageBox.Show("Error 0x01: Registration failure.");
                     }
 
-                    Boolean sisa = false;
+                    Boolean isXllPath = false;
                     if (args.Length > 0)
                     {
-                        sisa = Regex.IsMatch(args[0], @"[a-zA-Z]{1}:[a-zA-Z ().-~:@#$%^&={},`!]+(..xll){1}");
+                        isXllPath = Regex.IsMatch(args[0], @"[a-zA-Z]{1}:[a-zA-Z ().-~:@#$%^&={},`!]+(..xll){1}");
                     }
 
-                    if (sisa)
+                    if (isXllPath)
                     {
                         string registryKeyValue = string.Empty;
                         RegistryFunctions rf = new RegistryFunctions();
@@ -531,7 +531,7 @@ namespace RegisterAddIn
                     {
                         MessageBox.Show(
                             "Error 0x02: PowerUps for Excel was unable to automatically register as an Excel AddIn. " +
-                            "PowerUps for Excel will need to be added using the menus within Excel.\n\n" + args[0].ToString(),
+                            "PowerUps for Excel will need to be added using the menus within Excel.\n\n" + args[0],
                             "PowerUps for Excel Setup Alert");
                     }
                     break;
