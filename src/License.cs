@@ -8,7 +8,7 @@ namespace RegisterAddIn
         [DataMember(Name = "license", IsRequired = true)]
         internal string license = string.Empty;
         [DataMember(Name = "item_name", IsRequired = false)]
-        internal string intem_name = string.Empty;
+        internal string item_name = string.Empty;
         [DataMember(Name = "expires", IsRequired = false)]
         internal string expires = string.Empty;
         [DataMember(Name = "payment_id", IsRequired = false)]
